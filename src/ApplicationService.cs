@@ -8,7 +8,6 @@ using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
 using Rendario.Applications.Perseus.Plugin.Services;
 using Rendario.Applications.Perseus.Project;
 using Rendario.Logging;
-using Rendario.Applications.Perseus.Project.Serialization;
 
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
@@ -77,7 +76,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         {
             // Replaces the adapter before raising CurrentProjectChanged so handlers read the new
             // project through CurrentProject.
-            this.CurrentProject = Adapters.Adapters.CreateAdapter(e.NewProject);
+            this.CurrentProject = Adapters.CreateAdapter(e.NewProject);
             CurrentProjectChanged.InvokeWithExceptionLogging(this);
             Log.Write("ApplicationService.CurrentProjectChanged", LogSeverity.Debug, "Developer1");
         }

@@ -50,7 +50,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         private void StopJobDueToLowDiskSpace()
         {
             application.JobDirector.Stop();
-            application.ServiceContainer.GetService<IMessageService>().ShowMessage("Job stopped due to low disk space.  Please free up space before continuing.","Disk Space Low",ShowMessageButtons.Ok,ShowMessageImage.Error);
+            application.ServiceContainer.GetService<IMessageService>().ShowMessage("Job stopped due to low disk space.  Please free up space before continuing.","Disk Space Low",ShowMessageButtons.OK,ShowMessageImage.Error);
         }
 
         private bool DiskSpaceBelowMin()

@@ -284,7 +284,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             // A new definition holding only the holder name, GUID and offset is written. Any other
             // content previously in the offset file is replaced.
             var localDefinition = new HolderDefinition(holderInfo.Name, holderInfo.HolderGuid);
-            localDefinition.LocalOffsetMatrix = offsetMatrix.Clone();
+            localDefinition.LocalOffsetMatrix = offsetMatrix;
             HolderManager.SaveDefinition(localDefinition, calibrationFilePath);
         }
 

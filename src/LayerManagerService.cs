@@ -15,6 +15,10 @@ using Rendario.Applications.Perseus.Project;
 using Position = Rendario.Applications.Perseus.Base.Types.Position;
 using Angle = Rendario.Applications.Perseus.Base.Types.Angle;
 using Length = Rendario.Applications.Perseus.Base.Types.Length;
+using ILayer = Rendario.Applications.Perseus.Plugin.Interfaces.ILayer;
+using ILayerGroup = Rendario.Applications.Perseus.Plugin.Interfaces.ILayerGroup;
+using ITileLayerManager = Rendario.Applications.Perseus.Plugin.Interfaces.ITileLayerManager;
+using TileLayerResizedEventArgs = Rendario.Applications.Perseus.Plugin.Interfaces.Services.TileLayerResizedEventArgs;
 #endregion
 
 
@@ -84,7 +88,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             OnTileLayerReset(e.TileLayer);
         }
 
-        private void ProjectWatcher_TileLayerResized(object sender, TileLayerResizedEventArgs e)
+        private void ProjectWatcher_TileLayerResized(object sender, Rendario.Applications.Perseus.Interfaces.TileLayerResizedEventArgs e)
         {
             OnTileLayerResized(e.TileLayer, e.Left, e.Up, e.OldColumns, e.OldRows);
         }
@@ -111,25 +115,25 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// InvokeWithExceptionLogging is used so that a failing plug-in handler does not propagate
         /// into the project watcher.
         /// </summary>
-        private void OnLayerBeingRemoved(ILayer layer)
+        private void OnLayerBeingRemoved(Rendario.Applications.Perseus.Project.ILayer layer)
         {
             // Convert to public type and event out.
             LayerBeingRemoved.InvokeWithExceptionLogging(this, new LayerEventArgs(Adapters.CreateAdapter(layer)));
         }
 
-        private void OnLayerRemoved(ILayer layer)
+        private void OnLayerRemoved(Rendario.Applications.Perseus.Project.ILayer layer)
         {
             // Convert to public type and event out.
             LayerRemoved.InvokeWithExceptionLogging(this, new LayerEventArgs(Adapters.CreateAdapter(layer)));
         }
 
-        private void OnLayerAdded(ILayer layer)
+        private void OnLayerAdded(Rendario.Applications.Perseus.Project.ILayer layer)
         {
             // Convert to public type and event out.
             LayerAdded.InvokeWithExceptionLogging(this, new LayerEventArgs(Adapters.CreateAdapter(layer)));
         }
 
-        private void OnLayerMoved(ILayer layer)
+        private void OnLayerMoved(Rendario.Applications.Perseus.Project.ILayer layer)
         {
             // Convert to public type and event out.
             LayerMoved.InvokeWithExceptionLogging(this, new LayerEventArgs(Adapters.CreateAdapter(layer)));

@@ -1,5 +1,4 @@
 using System;
-using RENDARIO.Applications.Perseus.HolderManager;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
