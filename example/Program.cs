@@ -62,16 +62,7 @@ namespace Example
             {
                 AddWpfServices(services, application);
             }
-            foreach (object service in services)
-            {
-                application.ServiceContainer.Register(service);
-            }
-            foreach (object service in services)
-            {
-                var initialize = service.GetType().GetMethod("Initialize", Type.EmptyTypes);
-                if (initialize != null)
-                    initialize.Invoke(service, null);
-            }
+            application.ServiceContainer.Start(services.ToArray());
             application.ProjectManager.CurrentProject = project;
 
             // As a plug-in: select the tile layer.

@@ -10,7 +10,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
     /// <summary>
     /// The stand-in application with a project in a new folder: a "Preview Layer" group and a
     /// "Scans" group holding a 3 x 2 tile layer of the test plug-in. Services are wired as the
-    /// example wires them: all registered, then each initialized.
+    /// example wires them.
     /// </summary>
     internal sealed class TestHost : IDisposable
     {
@@ -48,14 +48,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
 
         public void Wire(params object[] services)
         {
-            foreach (object service in services)
-                Application.ServiceContainer.Register(service);
-            foreach (object service in services)
-            {
-                var initialize = service.GetType().GetMethod("Initialize", Type.EmptyTypes);
-                if (initialize != null)
-                    initialize.Invoke(service, null);
-            }
+            Application.ServiceContainer.Start(services);
         }
 
         public void Open()

@@ -78,11 +78,23 @@ namespace Rendario.Applications.Perseus.Host
     {
         private readonly Dictionary<Type, object> services = new Dictionary<Type, object>();
 
-        public void Register(object service)
+        /// <summary>
+        /// Registers every service, then calls each one's Initialize(), if it has one.
+        /// </summary>
+        public void Start(params object[] servicesToStart)
         {
-            foreach (Type type in service.GetType().GetInterfaces())
+            foreach (object service in servicesToStart)
             {
-                services[type] = service;
+                foreach (Type type in service.GetType().GetInterfaces())
+                {
+                    services[type] = service;
+                }
+            }
+            foreach (object service in servicesToStart)
+            {
+                var initialize = service.GetType().GetMethod("Initialize", Type.EmptyTypes);
+                if (initialize != null)
+                    initialize.Invoke(service, null);
             }
         }
 
