@@ -402,8 +402,6 @@ namespace Rendario.Applications.Perseus.Project
                     int oldColumn = column - columnShift, oldRow = row - rowShift;
                     bool kept = oldColumn >= 0 && oldColumn < oldTiles.GetLength(0) && oldRow >= 0 && oldRow < oldTiles.GetLength(1);
                     tiles[column, row] = kept ? oldTiles[oldColumn, oldRow] : new TileData(this);
-                    tiles[column, row].Column = column;
-                    tiles[column, row].Row = row;
                 }
             }
             foreach (TileData dropped in oldTiles)
@@ -448,10 +446,6 @@ namespace Rendario.Applications.Perseus.Project
         /// Null once the tile has left its layer's grid.
         /// </summary>
         public TileLayer TileLayer { get; internal set; }
-
-        public int Column { get; internal set; }
-
-        public int Row { get; internal set; }
 
         public bool InProgress
         {
