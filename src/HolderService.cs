@@ -22,12 +22,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         void ProjectManager_CurrentProjectChanged(object sender, CurrentProjectChangedEventArgs e)
         {
-            CurrentHolder = application.ProjectManager.CurrentProject.Holder;
+            CurrentHolder = application.ProjectManager.CurrentProject?.Holder;
         }
 
         void ProjectWatcher_HolderChanged(object sender, HolderChangedEventArgs e)
         {
-            CurrentHolder = application.ProjectManager.CurrentProject.Holder;
+            CurrentHolder = application.ProjectManager.CurrentProject?.Holder;
         }
 
         private void OnHolderChanged()

@@ -627,10 +627,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     File.Move(fullImagePath, fullFilename); // Move for performance (100x faster)
                 }
 
-                // Indexing ChannelDefinitions by channel throws for a channel that has no
-                // definition. At that point the file has already been placed.
-                var channelColor = tileLayer.ChannelDefinitions[channel].Color;
-
                 if (acquisitionProgress.HasValue)
                 {
                     tileLayer.SetAcquisitionProgress(acquisitionProgress);

@@ -44,8 +44,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 // whose key no longer matches the current holder throws.
                 if (key is LockKey)
                 {
-                    // Assumes a lock is currently held; currentLockKey is null after an unlock.
-                    if (((LockKey)key).Key.Equals(currentLockKey.Key))
+                    if (currentLockKey != null && ((LockKey)key).Key.Equals(currentLockKey.Key))
                     {
                          lockObject = null;
                     }
@@ -105,13 +104,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         public event EventHandler IsLockedChanged;
 
-        /// <summary>
-        /// Reads without privateLock and compares by reference, while Lock matches keys with
-        /// Equals, so an equal but distinct key is not treated as the holder here.
-        /// </summary>
         public bool IsLockedBy(object key)
         {
-            return ((currentLockKey != null) && (currentLockKey.Key == key));
+            return ((currentLockKey != null) && currentLockKey.Key.Equals(key));
         }
 
         private void OnIsLockedChanged()
@@ -136,9 +131,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             //they could be holding a lock on 'this' causing a deadlock
             lock (privateLock)
             {
-                // Only the holder, compared by reference, can release; any other key is ignored
-                // without an error.
-                if (currentLockKey != null && currentLockKey.Key == key)
+                // Only the holder can release; any other key is ignored without an error.
+                if (currentLockKey != null && currentLockKey.Key.Equals(key))
                 {
                     currentLockKey = null;
                     changed = true;

@@ -142,6 +142,22 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             Assert.Equal(3, changes);
         }
 
+        [Fact]
+        public void ClosingTheProjectClearsTheCurrentHolder()
+        {
+            var holders = new HolderService(host.Application);
+            host.Wire(holders);
+            host.Project.Holder = holder;
+            host.Open();
+            int changes = 0;
+            holders.CurrentHolderChanged += (s, e) => changes++;
+
+            host.Application.ProjectManager.CurrentProject = null;
+
+            Assert.Null(holders.CurrentHolder);
+            Assert.Equal(1, changes);
+        }
+
         private class Holder : IHolderInfo
         {
             public string Name { get; set; }

@@ -27,5 +27,19 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             Assert.False(service.IsLocked);
             Assert.Equal(2, changes);
         }
+
+        [Fact]
+        public void AnEqualKeyIsTheHolderAndAReleasedTokenIsRefused()
+        {
+            var service = new SystemLockService();
+            Guid plugin = Guid.NewGuid();
+            IDisposable token = service.Lock(plugin);
+
+            Assert.True(service.IsLockedBy(new Guid(plugin.ToString())));
+            service.Unlock(new Guid(plugin.ToString()));
+
+            Assert.False(service.IsLocked);
+            Assert.Throws<LockedException>(() => service.Lock(token));
+        }
     }
 }
