@@ -5,6 +5,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Runtime.CompilerServices;
 using System.Runtime.Serialization;
+using System.Windows.Threading;
 using Rendario.Applications.Perseus.Host;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Services;
@@ -50,7 +51,7 @@ namespace Example
             var services = new List<object>
             {
                 new AcquisitionRequestService(), new ApplicationService(application), configuration,
-                new DiskSpaceMonitor(application), new DispatcherService(),
+                new DiskSpaceMonitor(application), new DispatcherService { Dispatcher = Dispatcher.CurrentDispatcher },
                 new HolderDefinitionService(application, Path.Combine(folder, "AppData")), new HolderService(application),
                 imageData, new JobTaskService(application), layerLocks, new LayerTileLockService(), layers,
                 new MessageService(), new ProjectManagerService(new ProjectHistory()), selection,

@@ -70,6 +70,23 @@ namespace Rendario.Applications.Perseus.Project
         }
     }
 
+    /// <summary>
+    /// A group's layers or the project's root groups: announces each layer that is about to be
+    /// removed while it is still there.
+    /// </summary>
+    public class LayerCollection<T> : ObservableCollection<T> where T : ILayer
+    {
+        public event EventHandler<LayerRemovedEventArgs> LayerRemoving;
+
+        protected override void RemoveItem(int index)
+        {
+            var handler = LayerRemoving;
+            if (handler != null)
+                handler(this, new LayerRemovedEventArgs(this[index]));
+            base.RemoveItem(index);
+        }
+    }
+
     public abstract class Layer : ILayer, INotifyPropertyChanged
     {
         private bool isSelected;
@@ -119,10 +136,10 @@ namespace Rendario.Applications.Perseus.Project
         protected LayerGroup(Guid guid)
             : base(guid)
         {
-            Layers = new ObservableCollection<ILayer>();
+            Layers = new LayerCollection<ILayer>();
         }
 
-        public ObservableCollection<ILayer> Layers { get; private set; }
+        public LayerCollection<ILayer> Layers { get; private set; }
     }
 
     /// <summary>
@@ -273,7 +290,8 @@ namespace Rendario.Applications.Perseus.Project
             PluginGuid = pluginGuid;
             TileFieldWidth = tileFieldWidth;
             ChannelDefinitions = new List<ChannelDefinition>();
-            SetGrid(columns, rows, new TileData[0, 0], 0, 0);
+            Tiles = new TileData[0, 0];
+            SetGrid(columns, rows, Tiles, 0, 0);
         }
 
         public Guid PluginGuid { get; private set; }
@@ -392,6 +410,10 @@ namespace Rendario.Applications.Perseus.Project
 
         public event EventHandler<TileLayerResizedEventArgs> LayerResized;
 
+        /// <summary>
+        /// Builds the new grid from the tiles of oldTiles that fall inside it; every tile of the
+        /// current grid left out is detached and leaves the selection.
+        /// </summary>
         private void SetGrid(uint columns, uint rows, TileData[,] oldTiles, int columnShift, int rowShift)
         {
             var tiles = new TileData[columns, rows];
@@ -404,17 +426,20 @@ namespace Rendario.Applications.Perseus.Project
                     tiles[column, row] = kept ? oldTiles[oldColumn, oldRow] : new TileData(this);
                 }
             }
-            foreach (TileData dropped in oldTiles)
+            bool selectionChanged = false;
+            foreach (TileData dropped in Tiles)
             {
                 if (!tiles.Cast<TileData>().Contains(dropped))
                 {
                     dropped.TileLayer = null;
-                    selectedTiles.Remove(dropped);
+                    selectionChanged |= selectedTiles.Remove(dropped);
                 }
             }
             Tiles = tiles;
             Columns = columns;
             Rows = rows;
+            if (selectionChanged)
+                OnSelectedTilesChanged();
         }
 
         #endregion
@@ -488,7 +513,7 @@ namespace Rendario.Applications.Perseus.Project
         public string GetImageFilename(int channel, int plane, int timeFrame)
         {
             Tuple<string, Rectangle> image;
-            return images.TryGetValue(Tuple.Create(channel, plane, timeFrame), out image) ? image.Item1 : null;
+            return images.TryGetValue(Tuple.Create(channel, plane, timeFrame), out image) ? image.Item1 : "";
         }
     }
 
@@ -503,12 +528,12 @@ namespace Rendario.Applications.Perseus.Project
         public PerseusProject(string fileSystemLocation)
         {
             FileSystemLocation = fileSystemLocation;
-            LayerGroups = new ObservableCollection<LayerGroup>();
+            LayerGroups = new LayerCollection<LayerGroup>();
         }
 
         public string FileSystemLocation { get; private set; }
 
-        public ObservableCollection<LayerGroup> LayerGroups { get; private set; }
+        public LayerCollection<LayerGroup> LayerGroups { get; private set; }
 
         public ILayer CurrentLayer
         {

@@ -46,7 +46,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
         {
             var seen = new List<string>();
             layers.LayerAdded += (s, e) => seen.Add("added " + e.Layer.Guid);
-            layers.LayerBeingRemoved += (s, e) => seen.Add("being removed " + e.Layer.Guid);
+            layers.LayerBeingRemoved += (s, e) => seen.Add("being removed " + layers.FindLayer(e.Layer.Guid).Guid + " from " + layers.FindParent(e.Layer.Guid).Guid);
             layers.LayerRemoved += (s, e) => seen.Add("removed " + e.Layer.Guid);
             layers.LayerMoved += (s, e) => seen.Add("moved " + e.Layer.Guid);
             layers.TileLayerReset += (s, e) => seen.Add("reset " + e.TileLayer.Guid);
@@ -62,7 +62,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
 
             Assert.Equal(new[]
             {
-                "added " + group.Guid, "moved " + group.Guid, "being removed " + group.Guid, "removed " + group.Guid,
+                "added " + group.Guid, "moved " + group.Guid, "being removed " + group.Guid + " from " + host.Scans.Guid, "removed " + group.Guid,
                 "reset " + tileLayer.Guid, string.Format("resized {0} True False 3x2", tileLayer.Guid)
             }, seen);
             Assert.True(layers.FindLayer(tileLayer.Guid) is ITileLayer);

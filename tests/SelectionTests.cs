@@ -71,6 +71,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             Assert.Equal(new[] { second }, selection.SelectedTiles);
             Assert.Equal(new[] { second }, selection.CurrentTiles);
             Assert.Equal(new[] { host.TileLayer.Tiles[2, 1] }, host.TileLayer.GetSelectedTiles());
+
+            host.TileLayer.Resize(2, 2, false, false);
+
+            Assert.Empty(selection.CurrentTiles);
         }
 
         [Fact]

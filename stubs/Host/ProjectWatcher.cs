@@ -83,6 +83,7 @@ namespace Rendario.Applications.Perseus.Host
                 return;
             project.PropertyChanged += Project_PropertyChanged;
             project.LayerGroups.CollectionChanged += Layers_CollectionChanged;
+            project.LayerGroups.LayerRemoving += Layers_LayerRemoving;
             foreach (LayerGroup group in project.LayerGroups)
                 Hook(group);
         }
@@ -93,6 +94,7 @@ namespace Rendario.Applications.Perseus.Host
                 return;
             project.PropertyChanged -= Project_PropertyChanged;
             project.LayerGroups.CollectionChanged -= Layers_CollectionChanged;
+            project.LayerGroups.LayerRemoving -= Layers_LayerRemoving;
             foreach (LayerGroup group in project.LayerGroups)
                 Unhook(group);
         }
@@ -104,6 +106,7 @@ namespace Rendario.Applications.Perseus.Host
             if (group != null)
             {
                 group.Layers.CollectionChanged += Layers_CollectionChanged;
+                group.Layers.LayerRemoving += Layers_LayerRemoving;
                 foreach (ILayer child in group.Layers)
                     Hook(child);
             }
@@ -123,6 +126,7 @@ namespace Rendario.Applications.Perseus.Host
             if (group != null)
             {
                 group.Layers.CollectionChanged -= Layers_CollectionChanged;
+                group.Layers.LayerRemoving -= Layers_LayerRemoving;
                 foreach (ILayer child in group.Layers)
                     Unhook(child);
             }
@@ -133,6 +137,12 @@ namespace Rendario.Applications.Perseus.Host
                 tileLayer.LayerReset -= TileLayer_LayerReset;
                 tileLayer.LayerResized -= TileLayer_LayerResized;
             }
+        }
+
+        private void Layers_LayerRemoving(object sender, LayerRemovedEventArgs e)
+        {
+            if (!suspended.Contains(e.Layer))
+                Raise(LayerBeingRemoved, e);
         }
 
         private void Layers_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
@@ -146,7 +156,6 @@ namespace Rendario.Applications.Perseus.Host
                     Unhook(layer);
                     if (!suspended.Contains(layer))
                     {
-                        Raise(LayerBeingRemoved, new LayerRemovedEventArgs(layer));
                         Raise(LayerRemoved, new LayerRemovedEventArgs(layer));
                         if (layer is LayerGroup)
                             Raise(GroupRemoved, new GroupRemovedEventArgs((LayerGroup)layer));
