@@ -246,7 +246,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         IImagePyramidCreator imagePyramidCreator = this.application.ImagePyramidManager.CreatePyramidFromLargeImage(navImage);
 
                         //Lets wait until this pyramid is ready.
-                        ManualResetEvent finishedEvent = new ManualResetEvent(false);
+                        using ManualResetEvent finishedEvent = new ManualResetEvent(false);
                         // The handler is attached before Run, so a creator that finishes
                         // synchronously inside Run still signals the event. If Finished is never
                         // raised, WaitOne blocks forever.
@@ -290,7 +290,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         /// <summary>
         /// The overloads without a descriptor pass no Guid, so the preview layer is matched by name
-        /// only. The descriptor overloads also match by Guid.
+        /// only. The descriptor overloads match by Guid only.
         /// </summary>
         public FovRectangle AddPreviewImageToProject(
             string fullImagePath, 
@@ -358,10 +358,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 var imageLayer = new Perseus.Project.ImagePyramidLayer(displayName, false, fullPath) { DisplayName = displayName };
                 this.application.ProjectManager.CurrentProject.AssignUniqueLayerName(nextPosLayerGroup, imageLayer);
 
-                var doneEvent = new ManualResetEvent(false);
-                // The pyramid is built on a pool thread while this thread waits on the same
-                // doneEvent below.
-                Task.Factory.StartNew(() =>
+                using var doneEvent = new ManualResetEvent(false);
+                // The pyramid is built on a pool thread while this thread waits for that task
+                // below, so a failure there is rethrown here.
+                var pyramidTask = Task.Factory.StartNew(() =>
                 {
                     Debug.WriteLine("About to call CreatePyramidFromImage()");
 
@@ -373,7 +373,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
                     doneEvent.WaitOne();
                     Debug.WriteLine("Managed to return from CreatePyramidFromImage()");
-                }).ContinueWith(o =>
+                });
+                pyramidTask.ContinueWith(o =>
                 {
                     // Attempt to remove tiff file, in case pyramding was made from tiff. Otherwise pyramding thread could die here.
                     if (File.Exists(fullPath))
@@ -399,7 +400,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 });
 
                 // Wait until pyramid is ready
-                doneEvent.WaitOne();
+                pyramidTask.Wait();
 
                 // Fix the image size
                 imageLayer.StagePosition = stagePosition.ToSalPosition();
@@ -419,31 +420,31 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 }
                 imageLayer.IsAligned = true;
 
-                // Find the PreviewLayer for the given Image Group.
-                Perseus.Project.PreviewLayer previewLayer = null;
-                // A Guid match and a name match are tested per layer, so the first PreviewLayer
-                // matching either one wins.
-                foreach (var layer in nextPosLayerGroup.Layers)
-                {
-                    if (layer is Perseus.Project.PreviewLayer)
-                    {
-                        // find by guid or if that was not given, by name
-                        if (previewLayerGuid != null && layer.Guid == previewLayerGuid)
-                        {
-                            previewLayer = layer as Perseus.Project.PreviewLayer;
-                            break;
-                        }
-                        if (layer.DisplayName == previewLayerName)
-                        {
-                            previewLayer = layer as Perseus.Project.PreviewLayer;
-                            break;
-                        }
-                    }
-                }
-
-                // Only the add is guarded by the project lock. The search above runs unlocked.
+                // The search and the add are guarded by the project lock, so two images for the
+                // same preview layer never create it twice.
                 lock (this.application.ProjectManager.CurrentProject)
                 {
+                    // Find the PreviewLayer for the given Image Group.
+                    Perseus.Project.PreviewLayer previewLayer = null;
+                    // With a Guid only the Guid is matched, else the first PreviewLayer of the name.
+                    foreach (var layer in nextPosLayerGroup.Layers)
+                    {
+                        if (layer is Perseus.Project.PreviewLayer)
+                        {
+                            // find by guid or if that was not given, by name
+                            if (previewLayerGuid != null && layer.Guid == previewLayerGuid)
+                            {
+                                previewLayer = layer as Perseus.Project.PreviewLayer;
+                                break;
+                            }
+                            if (previewLayerGuid == null && layer.DisplayName == previewLayerName)
+                            {
+                                previewLayer = layer as Perseus.Project.PreviewLayer;
+                                break;
+                            }
+                        }
+                    }
+
                     if (previewLayer == null)
                     {
                         //check if there's a guid given to name the layer

@@ -28,18 +28,20 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 		{
 			if (e.PreviousProject != null)
 			{
-				var removedLayers = new List<Guid>();
-				// The project-changed handler reads the dictionary without taking lockObject.
-				foreach (Guid k in jobTasks.Keys)
+				lock (lockObject)
 				{
-					if (e.PreviousProject.FindLayer(k) != null)
+					var removedLayers = new List<Guid>();
+					foreach (Guid k in jobTasks.Keys)
 					{
-						removedLayers.Add(k);
+						if (e.PreviousProject.FindLayer(k) != null)
+						{
+							removedLayers.Add(k);
+						}
 					}
-				}
-				foreach (Guid removed in removedLayers)
-				{
-					jobTasks.Remove(removed);
+					foreach (Guid removed in removedLayers)
+					{
+						jobTasks.Remove(removed);
+					}
 				}
 			}
 			// Guid.Empty here tells listeners that task lists for any layer may have changed.
@@ -66,9 +68,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 					jobTasks.Add(guid, tasks);
 				}
 				// The handler recomputes from a snapshot of all tasks on this layer, so the flag
-				// reflects the whole layer, not just this task.
+				// reflects the whole layer, not just this task. A task no longer on the layer is
+				// not reported for it.
 				task.StateChanged += (sender, args) => { 
 					var backgroundTasks = GetBackgroundLayerTasks(guid);
+					if (!backgroundTasks.Contains(task))
+						return;
 					bool running = BackgroundTasksRunning(backgroundTasks);
 					OnJobTaskStateChanged(guid, running);
 				};

@@ -26,7 +26,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 		private readonly object syncObject = new object();
 
 		/// <summary>
-		/// Creates the lock on first access. The final read happens outside syncObject.
+		/// Creates the lock on first access.
 		/// </summary>
 		public ILock this[Guid key]
 		{
@@ -40,8 +40,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 						newLock.IsLockedChanged += new EventHandler<LockChangedEventArgs>(layerLock_IsLockedChanged);
 						locks[key] = newLock;
 					}
+					return locks[key];
 				}
-				return locks[key];
 			}
 		}
 
@@ -67,8 +67,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 	{
 		public void ClearLocks()
 		{
-			// Clears without taking syncObject.
-			locks.Clear();
+			lock (syncObject)
+			{
+				locks.Clear();
+			}
 		}
 
 		ILock ILayerTileLockService.this[Guid layerId, Point tileXY]
@@ -85,8 +87,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 					{
 						locks[layerId][tileXY] = new LayerLock(Guid.NewGuid());
 					}
+					return locks[layerId][tileXY];
 				}
-				return locks[layerId][tileXY];
 			}
 		}
 
@@ -238,23 +240,25 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
 		public bool IsLockedFor(Base.Interfaces.LayerPermission permissions)
 		{
-			// This reads state without syncObject.
-			if (exclusiveLock != null)
+			lock (syncObject)
 			{
-				return true;
-			}
-
-			foreach (LayerLockKey layerLockKey in currentLocks.Values)
-			{
-				// Bitwise overlap: the layer is locked for the request if any held key shares at
-				// least one permission flag with it.
-				if (layerLockKey.Locks(permissions))
+				if (exclusiveLock != null)
 				{
 					return true;
 				}
-			}
 
-			return false;
+				foreach (LayerLockKey layerLockKey in currentLocks.Values)
+				{
+					// Bitwise overlap: the layer is locked for the request if any held key shares at
+					// least one permission flag with it.
+					if (layerLockKey.Locks(permissions))
+					{
+						return true;
+					}
+				}
+
+				return false;
+			}
 		}
 
 

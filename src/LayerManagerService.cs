@@ -301,10 +301,18 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             using (layerLockService[layerGroup.Guid].WaitForExclusiveLock(TimeSpan.FromSeconds(5)))
             {
                 // Each deletion removes the child from the group, so index 0 is always the next
-                // remaining child. The loop ends when the group is empty.
+                // remaining child. The loop ends when the group is empty. A nested group is
+                // emptied the same way before it goes.
                 while (layerGroup.Layers.Count > 0)
                 {
-                    DeleteLayerInternal(layerGroup.Layers[0]);
+                    if (layerGroup.Layers[0] is LayerGroup)
+                    {
+                        DeleteLayerGroupInternal(layerGroup.Layers[0] as LayerGroup);
+                    }
+                    else
+                    {
+                        DeleteLayerInternal(layerGroup.Layers[0]);
+                    }
                 }
                 // The group itself is removed only after its children, while the group's lock is
                 // still held.

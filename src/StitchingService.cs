@@ -66,9 +66,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 pointBC = tileStore.TileSet.Tiles[0, (int)tileLayer.Columns - 1].Position;
             }
 
-            // Slope of row 0 taken as the angle, negated; for example a last tile at (1000, 10)
-            // gives about -0.01 radians. X of zero gives an infinite ratio and a right angle.
-            Angle angleBC = Angle.FromRadians(-Math.Atan(pointBC.Y / pointBC.X)); 
+            // Direction of row 0 taken as the angle, negated; for example a last tile at (1000, 10)
+            // gives about -0.01 radians. A last tile at the origin, as with one column, gives zero.
+            Angle angleBC = Angle.FromRadians(-Math.Atan2(pointBC.Y, pointBC.X)); 
 
             return angleBC;
         }

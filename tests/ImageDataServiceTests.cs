@@ -4,6 +4,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Rendario.Applications.Perseus.Base.Types;
 using Rendario.Applications.Perseus.Plugin.Interfaces;
 using Rendario.Applications.Perseus.Plugin.Interfaces.Services;
@@ -150,6 +151,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
         {
             string image = WriteImage("snap.png", 200, 100);
             var position = new Position(Length.FromMillimeters(10), Length.FromMillimeters(20));
+            string broken = Path.Combine(host.Folder, "broken.png");
+            File.WriteAllText(broken, "not an image");
+
+            Assert.Throws<AggregateException>(() => Task.Run(() => service.AddPreviewImageToProject(broken, "Snaps", position, Length.FromMillimeters(4))).Wait(TimeSpan.FromSeconds(10)));
 
             FovRectangle bounds = service.AddPreviewImageToProject(image, "Snaps", position, Length.FromMillimeters(4));
 
@@ -168,10 +173,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             var descriptor = new PreviewGroupDescriptor { DisplayName = "Renamed", Guid = snaps.Guid };
             service.AddPreviewImageToProject(WriteImage("snap2.png", 10, 10), descriptor, position, Length.FromMillimeters(1), Angle.FromRadians(0.5));
             service.AddPreviewImageToProject(WriteImage("snap3.png", 10, 10), "Other", position, Length.FromMillimeters(1));
+            service.AddPreviewImageToProject(WriteImage("snap4.png", 10, 10), new PreviewGroupDescriptor { DisplayName = "Snaps", Guid = Guid.NewGuid() }, position, Length.FromMillimeters(1));
 
             Assert.Equal(2, snaps.Layers.Count);
             Assert.Equal(0.5, ((ImagePyramidLayer)snaps.Layers[1]).Rotation);
-            Assert.Equal(new[] { "Snaps", "Other" }, PreviewGroup.Layers.Select(l => l.DisplayName));
+            Assert.Equal(new[] { "Snaps", "Other", "Snaps" }, PreviewGroup.Layers.Select(l => l.DisplayName));
         }
 
         [Fact]
