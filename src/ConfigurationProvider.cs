@@ -25,7 +25,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public ConfigurationProvider(PerseusProject project)
         {
             this.project = project;
-            appDataPath = PerseusAppDataDir;
+            appDataPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), PerseusAppDataDir);
             perseusVersionAppDataDir = Path.Combine(appDataPath, string.Format("{0}.{1}", appVersion.Major, appVersion.Minor));
         }
 
@@ -169,6 +169,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             catch (Exception e)
             {
                 Log.WriteException("Exception thrown when trying to create settings stream", "Developer2",  "ConfigurationProvider", e);
+                if (mode == FileMode.Create)
+                    throw;
                 return null;
             }
         }
@@ -190,6 +192,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             catch (Exception e)
             {
                 Log.WriteException("Exception thrown when trying to create project data stream", "Developer2",  "ConfigurationProvider", e);
+                if (mode == FileMode.Create)
+                    throw;
                 return null;
             }
         }
@@ -221,6 +225,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             catch (Exception e)
             {
                 Log.WriteException("Exception thrown when trying to create layer data stream", "Developer2",  "ConfigurationProvider", e);
+                if (mode == FileMode.Create)
+                    throw;
                 return null;
             }
         }

@@ -451,9 +451,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     // null and falls back to default settings.
                     try
                     {
-                        // The file is opened for read and write although it is only read here, so
-                        // a read-only file fails to open and is treated as unreadable.
-                        using (Stream stream = new FileStream(calibrationFilePath, FileMode.Open, FileAccess.ReadWrite))
+                        using (Stream stream = new FileStream(calibrationFilePath, FileMode.Open, FileAccess.Read))
                         {
                             try
                             {

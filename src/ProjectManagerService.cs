@@ -26,22 +26,15 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         }
 
         /// <summary>
-        /// New entries go to the front, matching a most-recent-first list; an entry whose Guid is
-        /// already present is skipped and is not moved.
+        /// Old entries go first, so a moved or replaced entry comes back. New entries go to the
+        /// front, matching a most-recent-first list; an entry whose Guid is already present is
+        /// skipped. A cleared history clears the mirror.
         /// </summary>
         void projects_CollectionChanged(object sender, NotifyCollectionChangedEventArgs e)
         {
-            if (e.NewItems != null)
+            if (e.Action == NotifyCollectionChangedAction.Reset)
             {
-                foreach (var projectInfo in e.NewItems)
-                {
-                    // The cast assumes the history collection only holds ProjectInfo items; any
-                    // other item type throws here.
-                    if (projects.FirstOrDefault(p => p.Guid == ((Rendario.Applications.Perseus.Interfaces.ProjectInfo)projectInfo).Guid) == null)
-                    {
-                        projects.Insert(0, new ProjectInfoAdapter((Rendario.Applications.Perseus.Interfaces.ProjectInfo)projectInfo));
-                    }
-                }
+                projects.Clear();
             }
 
             // Removal is matched by Guid, not by reference, because the stored items are adapters,
@@ -54,6 +47,19 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     if (projInfo != null)
                     {
                         projects.Remove(projInfo);
+                    }
+                }
+            }
+
+            if (e.NewItems != null)
+            {
+                foreach (var projectInfo in e.NewItems)
+                {
+                    // The cast assumes the history collection only holds ProjectInfo items; any
+                    // other item type throws here.
+                    if (projects.FirstOrDefault(p => p.Guid == ((Rendario.Applications.Perseus.Interfaces.ProjectInfo)projectInfo).Guid) == null)
+                    {
+                        projects.Insert(0, new ProjectInfoAdapter((Rendario.Applications.Perseus.Interfaces.ProjectInfo)projectInfo));
                     }
                 }
             }

@@ -39,7 +39,11 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         private void ProjectWatcher_TileLayerResized(object sender, TileLayerResizedEventArgs e)
         {
-            RefreshLayerTiles(e.TileLayer);
+            // Only a selected layer's tiles belong in SelectedTiles.
+            if (this.SelectedLayers.Contains(e.TileLayer))
+            {
+                RefreshLayerTiles(e.TileLayer);
+            }
         }
 
         private void ProjectWatcher_ProjectChanging(object sender, ProjectChangeEventArgs e)
@@ -250,13 +254,13 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         /// <summary>
         /// Fully unhooks and empties the selection, raising the change events. It returns early
-        /// when nothing is selected, and then raises no events at all.
+        /// when nothing is selected and no layer is current, and then raises no events at all.
         /// </summary>
         private void ClearSelectedLayersFromProject()
         {
             lock (this.selectionLock)
             {
-                if (this.selectedLayers.Count == 0)
+                if (this.selectedLayers.Count == 0 && this.CurrentLayer == null)
                 {
                     return;
                 }
@@ -446,6 +450,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
                     if (tileLayers.Count > 0 && tileLayers.Last() is TileLayer)
                     {
+                        // A layer that was already current is hooked once, not twice.
+                        ((TileLayer)tileLayers.Last()).SelectedTilesChanged -= CurrentLayer_SelectedTilesChanged;
                         ((TileLayer)tileLayers.Last()).SelectedTilesChanged += CurrentLayer_SelectedTilesChanged;
                         this.RefreshCurrentTiles((TileLayer)tileLayers.Last());
                     }
@@ -548,6 +554,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     if (toAdd.Count > 0 && toAdd.Last() is TileLayer)
                     {
                         this.RefreshCurrentTiles((TileLayer)toAdd.Last());
+                        ((TileLayer)toAdd.Last()).SelectedTilesChanged -= CurrentLayer_SelectedTilesChanged;
                         ((TileLayer)toAdd.Last()).SelectedTilesChanged += CurrentLayer_SelectedTilesChanged;
                     }
                 }

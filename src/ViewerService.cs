@@ -38,19 +38,23 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 		/// <param name="viewer">A viewer object.</param>
 		public void SetViewer(IViewer viewer)
 		{
+			// The previous viewer stops forwarding, so each selection is forwarded once.
+			if (this.Viewer != null)
+				this.Viewer.AreaSelectionMade -= this.Viewer_AreaSelectionMade;
+
 			// Setting Viewer raises ViewerIsInitializedChanged when the viewer actually changes.
 			this.Viewer = viewer;
 
-			// Each call adds another handler, so calling SetViewer again with a viewer already
-			// used here forwards each selection more than once.
-			this.Viewer.AreaSelectionMade +=
-				(object sender, EventArgs args) =>
-				{
-					// Viewer events are re-raised with this service as the sender, so plugins see
-					// the service instead of the viewer.
-					if (this.AreaSelectionMade != null)
-						this.AreaSelectionMade(this, EventArgs.Empty);
-				};
+			if (this.Viewer != null)
+				this.Viewer.AreaSelectionMade += this.Viewer_AreaSelectionMade;
+		}
+
+		private void Viewer_AreaSelectionMade(object sender, EventArgs args)
+		{
+			// Viewer events are re-raised with this service as the sender, so plugins see
+			// the service instead of the viewer.
+			if (this.AreaSelectionMade != null)
+				this.AreaSelectionMade(this, EventArgs.Empty);
 		}
 
 		/// <summary>

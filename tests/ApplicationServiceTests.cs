@@ -105,6 +105,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             history.Projects.Remove(old);
 
             Assert.Equal(new[] { added.Guid }, projects.Projects.Select(p => p.Guid));
+
+            history.Projects.Move(1, 0);
+
+            Assert.Equal(new[] { added.Guid }, projects.Projects.Select(p => p.Guid));
+
+            history.Projects.Clear();
+
+            Assert.Empty(projects.Projects);
         }
 
         private class Sequence : IApplicationStateSequence

@@ -50,6 +50,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             provider.DeleteSettings(plugin);
 
             Assert.False(File.Exists(Path.Combine(appData, "2.5", plugin + ".data")));
+
+            var shared = new ConfigurationProvider(host.Project);
+            shared.StoreSettings(plugin, new Settings { Value = "shared" });
+
+            Assert.True(File.Exists(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData), "RENDARIO\\Maps", "2.5", plugin + ".data")));
+            shared.DeleteSettings(plugin);
         }
 
         [Fact]

@@ -75,6 +75,27 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             host.TileLayer.Resize(2, 2, false, false);
 
             Assert.Empty(selection.CurrentTiles);
+
+            selection.SelectLayer(layers.FindLayer(host.Scans.Guid));
+            host.TileLayer.SelectTile(host.TileLayer.Tiles[0, 0]);
+            host.TileLayer.Resize(3, 2, false, false);
+
+            Assert.Empty(selection.SelectedTiles);
+        }
+
+        [Fact]
+        public void ClosingTheProjectDropsTheCurrentTileLayerAndItsTiles()
+        {
+            host.Project.CurrentLayer = host.TileLayer;
+            host.Open();
+            host.TileLayer.SelectTile(host.TileLayer.Tiles[0, 0]);
+
+            Assert.Equal(new[] { Adapters.CreateAdapter(host.TileLayer.Tiles[0, 0]) }, selection.CurrentTiles);
+
+            host.Application.ProjectManager.CurrentProject = null;
+
+            Assert.Null(handler.CurrentLayer);
+            Assert.Empty(handler.CurrentTiles);
         }
 
         [Fact]

@@ -141,12 +141,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             var viewer = new Viewer();
             bool? initialized = null;
             object selectionSender = null;
+            int selections = 0;
             service.ViewerIsInitializedChanged += (s, e) => initialized = e.Data;
             var field = new FovRectangle(0, 0, 10, 10);
             var state = new FovState();
 
             service.SetViewer(viewer);
-            service.AreaSelectionMade = (s, e) => selectionSender = s;
+            service.AreaSelectionMade = (s, e) => { selectionSender = s; selections++; };
+            service.SetViewer(viewer);
             service.CenterAndZoomOn(field);
             service.CenterOn(new FovRectangle(10, 10, 2, 2));
             service.RotateViewer(30);
@@ -167,9 +169,16 @@ namespace Rendario.Applications.Perseus.Plugin.Services.Tests
             Assert.Same(state, service.GetFovState());
             Assert.Equal(new object[] { "Scan", Color.Red, null }, new object[] { viewer.Label, viewer.LabelColor, viewer.LabelBackgroundColor });
             Assert.Same(service, selectionSender);
+            Assert.Equal(1, selections);
 
             service.ClearFovLabel();
             Assert.Null(viewer.Label);
+
+            service.SetViewer(null);
+            viewer.MakeAreaSelection();
+
+            Assert.False(initialized);
+            Assert.Equal(1, selections);
         }
 
         [Fact]
