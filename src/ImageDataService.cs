@@ -426,7 +426,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 {
                     // Find the PreviewLayer for the given Image Group.
                     Perseus.Project.PreviewLayer previewLayer = null;
-                    // With a Guid only the Guid is matched, else the first PreviewLayer of the name.
                     foreach (var layer in nextPosLayerGroup.Layers)
                     {
                         if (layer is Perseus.Project.PreviewLayer)
