@@ -32,9 +32,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         private void OnHolderChanged()
         {
-            EventHandler tmp = CurrentHolderChanged;
-            if (tmp != null)
-                tmp(this, EventArgs.Empty);
+            EventHandler handler = CurrentHolderChanged;
+            if (handler != null)
+                handler(this, EventArgs.Empty);
         }
 
 

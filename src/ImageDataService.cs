@@ -132,13 +132,13 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             }
 
             // Determine destination
-            string rawFilename = Path.GetExtension(fullRawImagePath);
+            string rawExtension = Path.GetExtension(fullRawImagePath);
             // Row and column are shifted to 1-based for the name. With the default pattern, row 0,
             // column 4, plane 2, channel 1, time frame 7 and a ".tif" source give
             // "Tile_001-005-002_1-007.tif".
             string rawFullFilename = Path.Combine(tileLayer.GetRawDataLocation(this.application.ProjectManager.CurrentProject.FileSystemLocation),
                 String.Format(filenamePattern, row + 1, column + 1, plane, channel, timeFrame)
-                + rawFilename);
+                + rawExtension);
             string rawFileDir = Path.GetDirectoryName(rawFullFilename);
 
             // Make sure location exists
@@ -354,9 +354,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 File.Move(fullImagePath, fullPath);
 
                 // Create a pyramid structure for the high-res image
-                var nextPosLayerGroup = GetPreviewLayerGroup(this.application.ProjectManager.CurrentProject);
+                var previewLayerGroup = GetPreviewLayerGroup(this.application.ProjectManager.CurrentProject);
                 var imageLayer = new Perseus.Project.ImagePyramidLayer(displayName, false, fullPath) { DisplayName = displayName };
-                this.application.ProjectManager.CurrentProject.AssignUniqueLayerName(nextPosLayerGroup, imageLayer);
+                this.application.ProjectManager.CurrentProject.AssignUniqueLayerName(previewLayerGroup, imageLayer);
 
                 using var doneEvent = new ManualResetEvent(false);
                 // The pyramid is built on a pool thread while this thread waits for that task
@@ -426,7 +426,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 {
                     // Find the PreviewLayer for the given Image Group.
                     Perseus.Project.PreviewLayer previewLayer = null;
-                    foreach (var layer in nextPosLayerGroup.Layers)
+                    foreach (var layer in previewLayerGroup.Layers)
                     {
                         if (layer is Perseus.Project.PreviewLayer)
                         {
@@ -458,7 +458,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                             previewLayer = new Perseus.Project.PreviewLayer(previewLayerName, (Guid)previewLayerGuid);
                         }
                         previewLayer.Layers.Add(imageLayer);
-                        nextPosLayerGroup.Layers.Add(previewLayer);
+                        previewLayerGroup.Layers.Add(previewLayer);
                     }
                     else
                     {
@@ -594,7 +594,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 string.Format(filenamePattern, row + 1, column + 1, plane, channel, timeFrame))
                 + extension;
 
-            string fullAppFilename = Path.GetDirectoryName(fullFilename);
+            string fileDir = Path.GetDirectoryName(fullFilename);
 
             // The file is replaced under an exclusive per-tile lock with a 10-second timeout, so
             // readers of the same tile do not see a half-written file.
@@ -602,9 +602,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 .WaitForExclusiveLock(TimeSpan.FromSeconds(10)))
             {
                 // Make sure location exists
-                if (!Directory.Exists(fullAppFilename))
+                if (!Directory.Exists(fileDir))
                 {
-                    Directory.CreateDirectory(fullAppFilename);
+                    Directory.CreateDirectory(fileDir);
                 }
 
                 // Send empty path to make sure no old filename exists

@@ -56,7 +56,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 			}
 		}
 
-		private void AddBackGroundLayerTask(Guid guid, IJobTask task)
+		private void AddBackgroundLayerTask(Guid guid, IJobTask task)
 		{
 			lock (lockObject)
 			{
@@ -95,7 +95,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 		}
 		public void AddBackgroundLayerTask(ILayer layer, IJobTask task)
 		{
-			AddBackGroundLayerTask(layer.Guid, task);
+			AddBackgroundLayerTask(layer.Guid, task);
 		}
 
 		public IList<IJobTask> GetBackgroundLayerTasks(ILayer layer)
@@ -139,7 +139,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
 		public void AddBackgroundLayerTask(Rendario.Applications.Perseus.Plugin.Interfaces.ILayer layer, IJobTask task)
 		{
-			AddBackGroundLayerTask(layer.Guid, task);
+			AddBackgroundLayerTask(layer.Guid, task);
 		}
 
 		public IList<IJobTask> GetBackgroundLayerTasks(Rendario.Applications.Perseus.Plugin.Interfaces.ILayer layer)

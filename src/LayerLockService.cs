@@ -347,9 +347,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 	{
 		private Base.Interfaces.LayerPermission Permissions { get ; set; }
 
-		public LayerLockKey(IUnlock myLock, Base.Interfaces.LayerPermission persmissions, object key) : base(myLock, key)
+		public LayerLockKey(IUnlock myLock, Base.Interfaces.LayerPermission permissions, object key) : base(myLock, key)
 		{
-			Permissions = persmissions;
+			Permissions = permissions;
 		}
 
 		public bool Locks(Base.Interfaces.LayerPermission permissions)

@@ -297,9 +297,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
           // The host's parent group is wrapped as it is returned; a null parent is passed straight
           // to the adapter factory.
-          Rendario.Applications.Perseus.Project.ILayerGroup layers = SelectionHandler.SelectParent(Adapters.CreateAdapter(layer));
+          Rendario.Applications.Perseus.Project.ILayerGroup parentGroup = SelectionHandler.SelectParent(Adapters.CreateAdapter(layer));
 
-          return Adapters.CreateAdapter(layers);
+          return Adapters.CreateAdapter(parentGroup);
         }
 
 

@@ -301,14 +301,14 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 lock (this.selectionLock)
                 {
                     bool changed = false;
-                    List<ILayer> tileLayers = new List<ILayer>();
+                    List<ILayer> addedLayers = new List<ILayer>();
 
                     foreach (ILayer layer in this.CurrentProject.AllLayers<ILayer>(false))
                     {
                         if (layer.IsSelected && !this.selectedLayers.Contains(layer))
                         {
                             this.selectedLayers.Add(layer);
-                            tileLayers.Add(layer);
+                            addedLayers.Add(layer);
                             changed = true;
                         }
                     }
@@ -320,7 +320,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
                     this.CurrentLayer = this.CurrentProject.CurrentLayer;
 
-                    foreach (ILayer layer in tileLayers)
+                    foreach (ILayer layer in addedLayers)
                     {
                         if (layer is TileLayer)
                         {
@@ -403,10 +403,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     }
                 }
 
-                List<ILayer> tileLayers = null;
+                List<ILayer> addedLayers = null;
                 if (toAdd != null)
                 {
-                    tileLayers = new List<ILayer>();
+                    addedLayers = new List<ILayer>();
                     // The Contains guard also keeps the += below from attaching a second handler.
                     // A delegate added twice would be called twice for each tile change.
                     foreach (ILayer layer in toAdd)
@@ -414,7 +414,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         if (!this.selectedLayers.Contains(layer))
                         {
                             this.selectedLayers.Add(layer);
-                            tileLayers.Add(layer);
+                            addedLayers.Add(layer);
                             changed = true;
                         }
                     }
@@ -425,21 +425,21 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     this.OnSelectedLayersChanged();
                 }
 
-                if (tileLayers != null)
+                if (addedLayers != null)
                 {
                     // Nothing changes when the last added layer is already current. Otherwise the
                     // old current layer is unhooked before the switch.
-                    if (tileLayers.Count > 0 && this.CurrentLayer != tileLayers.Last())
+                    if (addedLayers.Count > 0 && this.CurrentLayer != addedLayers.Last())
                     {
                         if (this.CurrentLayer != null && this.CurrentLayer is TileLayer)
                         {
                             ((TileLayer)this.CurrentLayer).SelectedTilesChanged -= CurrentLayer_SelectedTilesChanged;
                             this.ClearCurrentTiles();
                         }
-                        SetCurrentLayer(tileLayers.Last());
+                        SetCurrentLayer(addedLayers.Last());
                     }
 
-                    foreach (ILayer layer in tileLayers)
+                    foreach (ILayer layer in addedLayers)
                     {
                         if (layer is TileLayer)
                         {
@@ -448,12 +448,12 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                         }
                     }
 
-                    if (tileLayers.Count > 0 && tileLayers.Last() is TileLayer)
+                    if (addedLayers.Count > 0 && addedLayers.Last() is TileLayer)
                     {
                         // A layer that was already current is hooked once, not twice.
-                        ((TileLayer)tileLayers.Last()).SelectedTilesChanged -= CurrentLayer_SelectedTilesChanged;
-                        ((TileLayer)tileLayers.Last()).SelectedTilesChanged += CurrentLayer_SelectedTilesChanged;
-                        this.RefreshCurrentTiles((TileLayer)tileLayers.Last());
+                        ((TileLayer)addedLayers.Last()).SelectedTilesChanged -= CurrentLayer_SelectedTilesChanged;
+                        ((TileLayer)addedLayers.Last()).SelectedTilesChanged += CurrentLayer_SelectedTilesChanged;
+                        this.RefreshCurrentTiles((TileLayer)addedLayers.Last());
                     }
                 }
 
@@ -573,8 +573,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 throw new ArgumentException("Layer cannot be null.");
             }
 
-            ILayer firstLayer = this.CurrentProject.FindLayer(layer.Guid);
-            if (firstLayer == null)
+            ILayer foundLayer = this.CurrentProject.FindLayer(layer.Guid);
+            if (foundLayer == null)
             {
                 throw new Exception("Layer not found.");
             }
@@ -607,13 +607,13 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 throw new ArgumentException("Layer cannot be null.");
             }
 
-            ILayer firstLayer = this.CurrentProject.FindLayer(layer.Guid);
-            if (firstLayer == null)
+            ILayer foundLayer = this.CurrentProject.FindLayer(layer.Guid);
+            if (foundLayer == null)
             {
                 throw new Exception("Layer not found.");
             }
 
-            LayerGroup parent = this.CurrentProject.FindOwnerGroup(firstLayer);
+            LayerGroup parent = this.CurrentProject.FindOwnerGroup(foundLayer);
             if (parent != null)
             {
                 Select(parent);

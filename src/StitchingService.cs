@@ -56,19 +56,19 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             // call then receives a null layer.
             ProjectTileLayer layer = application.ProjectManager.CurrentProject.FindLayer(tileLayer.Guid) as ProjectTileLayer;
             var tileStore = application.StitchManager.GetStitchingDataStore(layer, application.ProjectManager.CurrentProject.FileSystemLocation, true);
-            System.Drawing.PointF pointBC;
+            System.Drawing.PointF lastTilePosition;
             // The tile set is shared with the stitching data store, so the position is read under
             // the store's own sync object.
             lock (tileStore.SyncObject)
             {
                 // Takes the last tile of row 0, so the angle spans the whole first row rather than
                 // one tile; Columns must be at least 1 or the index is -1.
-                pointBC = tileStore.TileSet.Tiles[0, (int)tileLayer.Columns - 1].Position;
+                lastTilePosition = tileStore.TileSet.Tiles[0, (int)tileLayer.Columns - 1].Position;
             }
 
             // Direction of row 0 taken as the angle, negated; for example a last tile at (1000, 10)
             // gives about -0.01 radians. A last tile at the origin, as with one column, gives zero.
-            Angle angleBC = Angle.FromRadians(-Math.Atan2(pointBC.Y, pointBC.X)); 
+            Angle angleBC = Angle.FromRadians(-Math.Atan2(lastTilePosition.Y, lastTilePosition.X)); 
 
             return angleBC;
         }

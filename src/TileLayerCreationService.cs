@@ -28,7 +28,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             CommonServices.TileCreationEventArgs e = new CommonServices.TileCreationEventArgs(parameters.Name, parameters.TileLayerManager);
             // The prompt subscriber fills in the event args; with no subscriber Ok stays at its
             // default and creation is abandoned.
-            OnShowNewtileSetPrompt(e); //Get info needed to create TileSet
+            OnShowNewTileSetPrompt(e); //Get info needed to create TileSet
             if (!e.Ok)
             {
                 // A null return means the user cancelled, not that creation failed.
@@ -117,7 +117,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// </summary>
         public System.EventHandler<CommonServices.TileCreationEventArgs> ShowNewTileSetPrompt { get; set; }
 
-        private void OnShowNewtileSetPrompt(CommonServices.TileCreationEventArgs eventArgs)
+        private void OnShowNewTileSetPrompt(CommonServices.TileCreationEventArgs eventArgs)
         {
             var handler = ShowNewTileSetPrompt;
             if (handler != null)

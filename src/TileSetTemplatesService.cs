@@ -95,9 +95,9 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             
             // Runs lazily; the layer is unwrapped only when enumeration starts, so any error
             // appears then, not at the call.
-            TileLayer projectlayer = Adapters.GetTileLayerForAdapter(tileLayer);
+            TileLayer projectLayer = Adapters.GetTileLayerForAdapter(tileLayer);
             
-            foreach (TileSetTemplate projectTemplate in appTileLayerManager.GetTemplatesForLayer(projectlayer))
+            foreach (TileSetTemplate projectTemplate in appTileLayerManager.GetTemplatesForLayer(projectLayer))
             {
                 yield return Adapters.CreateAdapter(projectTemplate);
             }
