@@ -17,11 +17,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         /// <param name="source">The Object passed to the EventHandler as the source</param>
         public static void InvokeWithExceptionLogging(this EventHandler eventHandler, object source)
         {
-            var handlerCopy = eventHandler;
-            if (handlerCopy != null)
+            if (eventHandler != null)
             {
                 // This makes a copy of the invocation list.
-                List<Delegate> invocationListCopy = handlerCopy.GetInvocationList().ToList();
+                List<Delegate> invocationListCopy = eventHandler.GetInvocationList().ToList();
                 foreach (EventHandler eventHandlerDelegate in invocationListCopy)
                 {
                     try
@@ -49,11 +48,10 @@ namespace Rendario.Applications.Perseus.Plugin.Services
         public static void InvokeWithExceptionLogging<TEventArgs>(this EventHandler<TEventArgs> eventHandler, object source, TEventArgs eventArgs)
             where TEventArgs : EventArgs
         {
-            var handlerCopy = eventHandler;
-            if (handlerCopy != null)
+            if (eventHandler != null)
             {
                 // This makes a copy of the invocation list.
-                List<Delegate> invocationListCopy = handlerCopy.GetInvocationList().ToList();
+                List<Delegate> invocationListCopy = eventHandler.GetInvocationList().ToList();
                 foreach (EventHandler<TEventArgs> eventHandlerDelegate in invocationListCopy)
                 {
                     try

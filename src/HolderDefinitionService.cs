@@ -86,7 +86,6 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
             try
             {
-                IHolderDefinition pluginHolderDefinition = null;
                 string projectHolderPluginStoragePath = DetermineProjectHolderPluginStoragePath(projectPath, pluginGuid);
                 // When several providers share a GUID, the first one wins. An unknown GUID leaves
                 // the definition null.
@@ -95,8 +94,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
                 if (holderProvider != null)
                 {
-                    pluginHolderDefinition = holderProvider.GetHolderDefinition(holderInfo, projectHolderPluginStoragePath);
-                    definition = pluginHolderDefinition;
+                    definition = holderProvider.GetHolderDefinition(holderInfo, projectHolderPluginStoragePath);
                 }
             }
             catch (Exception ex)

@@ -112,8 +112,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 		{
 			if (JobTaskStateChanged != null)
 			{
-				JobTasksStateChangedEventArgs args = new JobTasksStateChangedEventArgs(layerGuid, tasksRunning);
-				JobTaskStateChanged(this, args);
+				JobTaskStateChanged(this, new JobTasksStateChangedEventArgs(layerGuid, tasksRunning));
 			}
 		}
 

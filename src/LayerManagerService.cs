@@ -372,8 +372,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             var layer = application.TileLayerManager.CreateNewTileLayer(tileLayerManager, group, name,
                 position.ToPointLength(),
                 angle.ToRendarioType(), rows, columns, tileHfw.ToRendarioType(), Adapters.GetTemplateForAdapter(template));
-            ITileLayer tileLayer = Adapters.CreateAdapter(layer);
-            return tileLayer;
+            return Adapters.CreateAdapter(layer);
         }
 
         public ITileLayer CreateNewTileLayerInternal(string name, ILayerGroup targetLayerGroup, Position position,
@@ -394,8 +393,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             }
             var size = new Rendario.Types.SizeLength(width.ToRendarioType(), height.ToRendarioType());
             var layer = application.TileLayerManager.CreateNewTileLayer(tileLayerManager, group, name, position.ToPointLength(), size, Adapters.GetTemplateForAdapter(template), angle.ToRendarioType(), false);
-            ITileLayer tileLayer = Adapters.CreateAdapter(layer);
-            return tileLayer;
+            return Adapters.CreateAdapter(layer);
         }
 
         private ITileLayer CopyTileLayerInternal(string name, ILayerGroup targetLayerGroup, Position position,
@@ -422,8 +420,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
             // it carries whatever origin CopyGrid gave it.
             newLayer.Origin = position.ToSalPosition();
 
-            ITileLayer tileLayer = Adapters.CreateAdapter(newLayer);
-            return tileLayer;
+            return Adapters.CreateAdapter(newLayer);
         }
 
         public ITileLayer CreateNewTileLayerInternal(string name, ILayerGroup targetLayerGroup,
@@ -445,8 +442,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
             var layer = application.TileLayerManager.CreateNewTileLayer(tileLayerManager, group, name, null, Adapters.GetTemplateForAdapter(template),
                 null, false);
-            ITileLayer tileLayer = Adapters.CreateAdapter(layer);
-            return tileLayer;
+            return Adapters.CreateAdapter(layer);
         }
 
         /// <summary>
@@ -575,8 +571,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
             var layer = application.TileLayerManager.CreateNewAnnotationLayer(annotationManager, group, name, position.ToPointLength(), size, angle.ToRendarioType());
 
-            IAnnotationLayer annotationLayer = Adapters.CreateAdapter(layer);
-            return annotationLayer;
+            return Adapters.CreateAdapter(layer);
         }
 
         public ITileLayer CreateNewTileLayer(string name, ILayerGroup targetLayerGroup, Position position, Angle angle, uint rows, uint columns,

@@ -68,9 +68,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
             // Direction of row 0 taken as the angle, negated; for example a last tile at (1000, 10)
             // gives about -0.01 radians. A last tile at the origin, as with one column, gives zero.
-            Angle angleBC = Angle.FromRadians(-Math.Atan2(lastTilePosition.Y, lastTilePosition.X)); 
-
-            return angleBC;
+            return Angle.FromRadians(-Math.Atan2(lastTilePosition.Y, lastTilePosition.X));
         }
 
         /// <summary>

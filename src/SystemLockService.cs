@@ -111,9 +111,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 
         private void OnIsLockedChanged()
         {
-            EventHandler handler = IsLockedChanged;
-
-            handler.InvokeWithExceptionLogging(this);
+            IsLockedChanged.InvokeWithExceptionLogging(this);
         }
         
         public void Unlock(object key)

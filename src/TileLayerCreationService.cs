@@ -49,10 +49,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     throw new System.Exception("Missing tile set creation action");
                 }
 
-                System.Func<CommonServices.TileCreationParameters, InterfaceServices.ITileLayer> createTileCall =
-                    tilesetCreationActions[parameters.TileLayerManager.PluginGuid];
-
-                return createTileCall(parameters);
+                return tilesetCreationActions[parameters.TileLayerManager.PluginGuid](parameters);
             }
         }
 
@@ -67,10 +64,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 throw new System.Exception("Missing tile set creation action");
             }
 
-            System.Func<CommonServices.TileCopyParameters, InterfaceServices.ITileLayer, InterfaceServices.ITileLayer> createTileCall =
-                tilesetCopyActions[layerToCopy.PluginGuid];
-
-            return createTileCall(parameters, layerToCopy);
+            return tilesetCopyActions[layerToCopy.PluginGuid](parameters, layerToCopy);
         }
 
         public void CopyParameters(InterfaceServices.ITileLayer sourceLayer, 
@@ -81,10 +75,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 throw new System.Exception("Missing tile set parameter copy action");
             }
 
-            System.Action<InterfaceServices.ITileLayer, List<InterfaceServices.ITileLayer>> createTileCall =
-                tilesetCopyParametersActions[sourceLayer.PluginGuid];
-
-            createTileCall(sourceLayer, layersToApplyParameters);
+            tilesetCopyParametersActions[sourceLayer.PluginGuid](sourceLayer, layersToApplyParameters);
         }
 
 
