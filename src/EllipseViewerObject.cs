@@ -69,8 +69,8 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 				Point pScreen = viewportTransform.StageToView(s);
 				gfx.DrawEllipse(
 					this.Pen,
-					(float)(pScreen.X - (this.ScreenWidth / 2.0f) + this.ScreenDisplacement.X),
-					(float)(pScreen.Y - (this.ScreenHeight / 2.0f) + this.ScreenDisplacement.Y),
+					pScreen.X - (this.ScreenWidth / 2.0f) + this.ScreenDisplacement.X,
+					pScreen.Y - (this.ScreenHeight / 2.0f) + this.ScreenDisplacement.Y,
 					this.ScreenWidth,
 					this.ScreenHeight);
 			}

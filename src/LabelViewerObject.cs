@@ -72,7 +72,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 					this.Font,
 					this.Brush,
 					pScreen.X - (size.Width / 2.0f) + this.ScreenDisplacement.X,
-					(float)(pScreen.Y + this.ScreenDisplacement.Y));
+					pScreen.Y + this.ScreenDisplacement.Y);
 			}
 		}
 

@@ -153,7 +153,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     changed = true;
                 }
             }
-            if (changed != false)
+            if (changed)
             {
                 this.OnSelectedLayersChanged();
             }
@@ -193,7 +193,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                     changed = true;
                 }
             }
-            if (changed != false)
+            if (changed)
             {
                 this.OnSelectedTilesChanged();
             }
@@ -234,7 +234,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 }
             }
 
-            if (changed != false)
+            if (changed)
             {
                 this.OnCurrentTilesChanged();
             }

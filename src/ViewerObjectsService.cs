@@ -290,7 +290,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
 			lock (this.viewerObjectRefs)
 			{
 				// Matching is by reference; collected entries are dropped in the same pass.
-				this.viewerObjectRefs.RemoveAll(wr => wr.Target == null || (wr.Target as ViewerObject) == convObj);
+				this.viewerObjectRefs.RemoveAll(wr => wr.Target == null || wr.Target == convObj);
 			}
 
 			this.OnSomethingChanged();
