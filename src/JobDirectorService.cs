@@ -1,7 +1,7 @@
 namespace Rendario.Applications.Perseus.Plugin.Services
 {
     /// <summary>
-    /// Holds no members and is used nowhere in this file.
+    /// Holds no members, and nothing in the library uses it.
     /// </summary>
     internal class JobDirectorService
     {
