@@ -259,22 +259,22 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 throw new Exception("Layer not found.");
             }
 
-            if (foundLayer is LayerGroup)
-            {
-                DeleteLayerGroupInternal(foundLayer as LayerGroup);
-                return;
-            }
-
             DeleteLayerInternal(foundLayer);
         }
 
         /// <summary>
-        /// Pyramid, stitching, registration and queued pyramid work are cleared or stopped before
-        /// the project entry is removed, so nothing is still working on the layer when it leaves
-        /// the project.
+        /// A group goes through DeleteLayerGroupInternal. For any other layer, pyramid, stitching,
+        /// registration and queued pyramid work are cleared or stopped before the project entry is
+        /// removed, so nothing is still working on the layer when it leaves the project.
         /// </summary>
         private void DeleteLayerInternal(Rendario.Applications.Perseus.Project.ILayer layer)
         {
+            if (layer is LayerGroup)
+            {
+                DeleteLayerGroupInternal(layer as LayerGroup);
+                return;
+            }
+
             // clear the pyramid
             application.ImagePyramidManager.ClearPyramid(layer.Guid, false);
 
@@ -305,14 +305,7 @@ namespace Rendario.Applications.Perseus.Plugin.Services
                 // emptied the same way before it goes.
                 while (layerGroup.Layers.Count > 0)
                 {
-                    if (layerGroup.Layers[0] is LayerGroup)
-                    {
-                        DeleteLayerGroupInternal(layerGroup.Layers[0] as LayerGroup);
-                    }
-                    else
-                    {
-                        DeleteLayerInternal(layerGroup.Layers[0]);
-                    }
+                    DeleteLayerInternal(layerGroup.Layers[0]);
                 }
                 // The group itself is removed only after its children, while the group's lock is
                 // still held.
